@@ -1,12 +1,12 @@
 using System;
 using System.Collections.Concurrent;
 using System.Data;
-using MilaFenCommon;
-using MilaFenCommon.Entities;
+using GoNetCommon;
+using GoNetCommon.Entities;
 
 namespace ZalleTor;
 
-public class ZalleTorDb : MilaFenDb
+public class ZalleTorDb : GoNetDb
 {
     public static class SQL
     {
@@ -346,5 +346,14 @@ WHERE ID = @ID
           P("STATUS", aStatus),
           P("STATUSINFO", aStatusInfo.Left(250)),
           P("NUMERDOK", aNumerDok.Left(50)));
+    }
+
+    /// <summary>Stores the invoice's id and number in the outside system.</summary>
+    public void AktualizujFakture(IDbTransaction t, int aId, int aExxId, string aNumerExx)
+    {
+        ExecuteNonQuery("UPDATE FAKHEAD SET EXXID = @EXXID, NUMEREXX = @NUMEREXX WHERE ID = @ID", t,
+            P("ID", aId),
+            P("EXXID", aExxId),
+            P("NUMEREXX", aNumerExx));
     }
 }
