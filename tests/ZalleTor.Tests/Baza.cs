@@ -44,6 +44,19 @@ public sealed class Baza : IDisposable
         return cmd.ExecuteScalar();
     }
 
+    /// <summary>Queues a valid order of operator 1 for configuration 1 with rows (table, record); gives its id.</summary>
+    public int Zlec(params (int Tabela, int Rekord)[] wiersze)
+    {
+        object id = Sql("INSERT INTO EKSPHEAD (IDEKSPKONF, IDOPERATORA, ILOSCPOZYCJI, DATAWAZNOSCI) VALUES (1, 1, @P0, DATEADD(1 DAY TO CURRENT_TIMESTAMP)) RETURNING ID", wiersze.Length);
+        foreach (var (tabela, rekord) in wiersze)
+            Sql($"INSERT INTO EKSPDETAIL (IDEKSPHEAD, IDTABELI, IDREKORDU, IDSYSTEMOUT) VALUES (@P0, @P1, @P2, {ZalleTorExx.ID_SYSTEMOUT})", id, tabela, rekord);
+        return (int)id;
+    }
+
+    /// <summary>The order's STATUS and STATUSINFO, then its rows' STATUS in ID order.</summary>
+    public string Wynik(int id) => $"{Sql("SELECT STATUS || ' ' || STATUSINFO FROM EKSPHEAD WHERE ID = @P0", id)}: " +
+        Sql("SELECT LIST(STATUS) FROM (SELECT STATUS FROM EKSPDETAIL WHERE IDEKSPHEAD = @P0 ORDER BY ID)", id);
+
     /// <summary>Runs the program as Main does, against this database; gives its exit code and output.</summary>
     public (int Kod, string Log) Uruchom(params string[] args) => Program(args.Append($"-DBPATH={Sciezka}").ToArray());
 
