@@ -30,7 +30,11 @@ namespace ZalleTor
             return r != null;
         }
 
-        private static string JuzJest(int id, string kod) => $"jest już w Exx: {kod} ({id})";
+        private static int JuzJest(int id, string kod, out string info)
+        {
+            info = $"jest już w Exx: {kod} ({id})";
+            return DONE;
+        }
 
         /// <summary>Adds a record to an Exx register; a failure inside Exx gives 3 with its message.</summary>
         private int Dodaj(string aRejestr, string aKod, string aKlucz, string aNazwa, Zamdetail[] aPozycje, out string info, out int exxid, out string exxkod)
@@ -67,10 +71,7 @@ namespace ZalleTor
             if (!SprawdzKontrahenta(k, out ekspdetailstatusinfo))
                 return 3;
             if (IstniejeKontrahent(k, out exxid, out exxkod))
-            {
-                ekspdetailstatusinfo = JuzJest(exxid, exxkod);
-                return DONE;
-            }
+                return JuzJest(exxid, exxkod, out ekspdetailstatusinfo);
             return Dodaj(ExxBaza.KONTRAHENCI, k.Skrotnazwy, k.Prostynip, k.Nazwa, [], out ekspdetailstatusinfo, out exxid, out exxkod);
         }
 
@@ -90,10 +91,7 @@ namespace ZalleTor
             if (!SprawdzTowar(t, out ekspdetailstatusinfo))
                 return 3;
             if (IstniejeTowar(t, out exxid, out exxkod))
-            {
-                ekspdetailstatusinfo = JuzJest(exxid, exxkod);
-                return DONE;
-            }
+                return JuzJest(exxid, exxkod, out ekspdetailstatusinfo);
             return Dodaj(ExxBaza.TOWARY, t.Skrotnazwy, t.Skrotnazwy, t.Nazwa, [], out ekspdetailstatusinfo, out exxid, out exxkod);
         }
 
@@ -119,10 +117,7 @@ namespace ZalleTor
             if (!SprawdzZamowienie(z, out ekspdetailstatusinfo))
                 return 3;
             if (IstniejeZamowienie(z, out exxid, out exxkod))
-            {
-                ekspdetailstatusinfo = JuzJest(exxid, exxkod);
-                return DONE;
-            }
+                return JuzJest(exxid, exxkod, out ekspdetailstatusinfo);
             if (!Istnieje(ExxBaza.KONTRAHENCI, z.Kontrahent_prostynip, out _, out string kontrahent))
             {
                 ekspdetailstatusinfo = $"kontrahenta '{z.Kontrahent_skrotnazwy}' (NIP {z.Kontrahent_prostynip}) nie ma w Exx";
