@@ -70,7 +70,8 @@ namespace Exx
                 Pozycje = aPozycje.Select(p => string.Join(";", p.IdTowaru, Liczba(p.Ilosc), Liczba(p.Cena), Liczba(p.Netto), Liczba(p.Vat), Liczba(p.Brutto))).ToArray()
             };
             string linia = string.Join("|", new[] { rekord.Rejestr, id.ToString(), rekord.Kod, rekord.Klucz, rekord.Nazwa }.Concat(rekord.Pozycje));
-            if (new[] { rekord.Kod, rekord.Klucz, rekord.Nazwa }.Concat(aPozycje.Select(p => p.IdTowaru)).Any(s => string.IsNullOrEmpty(s) || s.IndexOfAny(new[] { '|', ';', '\n', '\r' }) >= 0))
+            string[] wymagane = new[] { rekord.Kod, rekord.Klucz }.Concat(aPozycje.Select(p => p.IdTowaru)).ToArray();
+            if (wymagane.Any(string.IsNullOrEmpty) || wymagane.Append(aNazwa ?? "").Any(s => s.IndexOfAny(new[] { '|', ';', '\n', '\r' }) >= 0))
                 throw new ArgumentException($"Exx: puste pole lub niedozwolony znak w rekordzie: {linia}");
             File.AppendAllText(Plik, linia + Environment.NewLine);
             rekordy.Add(rekord);
