@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Concurrent;
 using System.Data;
 using GoNetCommon;
 using GoNetCommon.Entities;
