@@ -97,7 +97,7 @@ namespace ZalleTor
                     if (ekspnowe.Eksphead_cnt != ekspnowe.Ekspdetail_cnt || ekspnowe.Ekspdetail_cnt == 0)
                     {
                         string msg = "niezgodna ilość pozycji (lub brak pozycji o statusie 'do eksportu')";
-                        L?.Error($"  - " + msg);
+                        L?.Error("  - " + msg);
                         L?.Info($"Wyeksportowano 0/{ekspnowe.Eksphead_cnt}");
                         L?.Info("");
                         // The status update and the optional author message are committed
@@ -173,7 +173,7 @@ namespace ZalleTor
         /// </summary>
         private int PrzetworzEksphead(int ideksphead, out string statusinfo, out string log)
         {
-            int status = (int)GoNetCommon.Consts.EKSPSTAT.DONE;
+            int status = (int)EKSPSTAT.DONE;
             statusinfo = "";
             log = "";
 
